@@ -318,6 +318,15 @@ namespace EngineBreakRecorder
                 _saveLogger.Log("foundation", "Engine Serialization & Scribe Sentry Active");
                 _bootLogger.Log("foundation", "Engine Startup & Def Registry Sentry Active");
 
+                // The writer threads are background threads, so the lines still queued when the
+                // game exits are written by Stop before the process ends.
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+                {
+                    _pathLogger.Stop();
+                    _saveLogger.Stop();
+                    _bootLogger.Stop();
+                };
+
                 // The same identifier as the mod lookup; Harmony uses it as the owner id of every
                 // patch applied below.
                 var harmony = new Harmony("breakrecorder.engine");
