@@ -37,8 +37,7 @@ namespace EngineBreakRecorder
         private readonly Queue<string> _logQueue = new Queue<string>();
         private readonly object _lock = new object();
         /// <summary>
-        /// Volatile because the writer thread reads it outside the lock in its loop condition after
-        /// Stop clears it on another thread.
+        /// Volatile because the writer thread reads it after Stop clears it on another thread.
         /// </summary>
         private volatile bool _running = true;
         private readonly long MaxFileSize = 10 * 1024 * 1024; // 10 MB
@@ -198,7 +197,9 @@ namespace EngineBreakRecorder
         {
             List<string> pending = new List<string>();
 
-            while (_running)
+            // Runs until the return below, so lines queued while a batch is written at Stop are
+            // still drained.
+            while (true)
             {
                 lock (_lock)
                 {
