@@ -8,7 +8,6 @@
  * the calling thread, queues them under a lock, and lets its own background thread append them to
  * disk, rotating the file by size.
  */
-using EngineBreakRecorder;
 using HarmonyLib;
 using RimWorld;
 using System;
