@@ -331,7 +331,7 @@ namespace EngineBreakRecorder
                 // patch applied below.
                 var harmony = new Harmony("breakrecorder.engine");
 
-                // A. Patch PathFinder.FindPathNow (TraverseParms version)
+                // Patch PathFinder.FindPathNow (TraverseParms version)
                 MethodInfo targetMethod = null;
                 foreach (var m in typeof(PathFinder).GetMethods(BindingFlags.Public | BindingFlags.Instance))
                 {
@@ -357,7 +357,7 @@ namespace EngineBreakRecorder
                     );
                 }
 
-                // B. Patch ScribeSaver.InitSaving / FinalizeSaving
+                // Patch ScribeSaver.InitSaving / FinalizeSaving
                 var initSave = AccessTools.Method(typeof(ScribeSaver), "InitSaving");
                 // Each AccessTools lookup may return null, and that patch is then skipped on its
                 // own.
@@ -376,7 +376,7 @@ namespace EngineBreakRecorder
                     );
                 }
 
-                // C. Patch ScribeLoader.InitLoading / FinalizeLoading
+                // Patch ScribeLoader.InitLoading / FinalizeLoading
                 var initLoad = AccessTools.Method(typeof(ScribeLoader), "InitLoading");
                 if (initLoad != null)
                 {
@@ -393,7 +393,7 @@ namespace EngineBreakRecorder
                     );
                 }
 
-                // D. Patch Def compilation / startup lifecycle
+                // Patch Def compilation / startup lifecycle
                 var doPlayDataLoad = AccessTools.Method(typeof(PlayDataLoader), "DoPlayDataLoading");
                 if (doPlayDataLoad != null)
                 {
@@ -415,7 +415,7 @@ namespace EngineBreakRecorder
             }
         }
 
-        // --- A. PATHFINDING PATCHES ---
+        // --- PATHFINDING PATCHES ---
         public static void Prefix_FindPath(IntVec3 start, LocalTargetInfo target, TraverseParms traverseParms)
         {
             // A new Stopwatch is created for every FindPathNow call, so overlapping searches on
@@ -464,7 +464,7 @@ namespace EngineBreakRecorder
             }
         }
 
-        // --- B. SCRIBE SAVER PATCHES ---
+        // --- SCRIBE SAVER PATCHES ---
         public static void Prefix_InitSaving(string filePath)
         {
             // Both save and load events go to engine_save.jsonl; the full path goes into meta and
@@ -491,7 +491,7 @@ namespace EngineBreakRecorder
             _saveTimer = null;
         }
 
-        // --- C. SCRIBE LOADER PATCHES ---
+        // --- SCRIBE LOADER PATCHES ---
         public static void Prefix_InitLoading(string filePath)
         {
             // Restarting the timer here means a load that starts before the previous one finished
@@ -517,7 +517,7 @@ namespace EngineBreakRecorder
             _loadTimer = null;
         }
 
-        // --- D. STARTUP / DEF COMPILATION PATCHES ---
+        // --- STARTUP / DEF COMPILATION PATCHES ---
         public static void Prefix_DoPlayDataLoading()
         {
             // Times the whole PlayDataLoader.DoPlayDataLoading call, from its start to its return.
