@@ -225,8 +225,7 @@ namespace EngineBreakRecorder
                         // Size is checked before each batch, so a file can grow past MaxFileSize
                         // by up to one batch before it is rotated.
                         RotateIfNeeded();
-                        string chunk = string.Join("", pending.ToArray());
-                        File.AppendAllText(_logPath, chunk);
+                        File.AppendAllText(_logPath, string.Join("", pending));
                     }
                     catch { }
                     // The batch is cleared whether or not the write succeeded, so a batch that
