@@ -260,7 +260,7 @@ namespace EngineBreakRecorder
         {
             // Touching RecorderCore here first runs its static constructor, so whichever of the
             // two Initialize calls comes first does the setup.
-            RecorderCore.Initialize(content.RootDir.ToString());
+            RecorderCore.Initialize(content.RootDir);
         }
     }
 
@@ -295,7 +295,7 @@ namespace EngineBreakRecorder
                 var activeMod = ModLister.GetActiveModWithIdentifier("breakrecorder.engine", false);
                 if (activeMod != null)
                 {
-                    Initialize(activeMod.RootDir.ToString());
+                    Initialize(activeMod.RootDir);
                 }
             }
         }
