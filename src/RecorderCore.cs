@@ -83,7 +83,7 @@ namespace EngineBreakRecorder
             int currentTick = -1;
             string gameState = "MainMenu";
             string speed = "None";
-            int colonistCount = 0;
+            int pawnCount = 0;
 
             // The empty catch keeps a failure while reading game state from losing the entry; the
             // defaults or any values already read are written instead.
@@ -98,7 +98,7 @@ namespace EngineBreakRecorder
                     {
                         // The count comes from AllPawnsCount on the current map, and it stays 0
                         // when no map is current.
-                        colonistCount = Find.CurrentMap.mapPawns.AllPawnsCount;
+                        pawnCount = Find.CurrentMap.mapPawns.AllPawnsCount;
                     }
                 }
             }
@@ -109,7 +109,7 @@ namespace EngineBreakRecorder
             sb.AppendFormat(",\"tick\":{0}", currentTick);
             sb.AppendFormat(",\"state\":\"{0}\"", gameState);
             sb.AppendFormat(",\"speed\":\"{0}\"", speed);
-            sb.AppendFormat(",\"pawns\":{0}", colonistCount);
+            sb.AppendFormat(",\"pawns\":{0}", pawnCount);
 
             // Each metadata key and value is escaped and written as a string, so numbers such as
             // elapsed times appear quoted inside meta.
